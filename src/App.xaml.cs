@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AnotherStarTrekGame
+{
+    public partial class App : Application
+    {
+    }
+}
