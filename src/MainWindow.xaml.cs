@@ -26,7 +26,7 @@ namespace AnotherStarTrekGame
 
         private void SaveMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            this.mainUserControl1.LoadGame();
+            this.mainUserControl1.SaveGame();
         }
 
         private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
