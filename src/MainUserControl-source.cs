@@ -311,7 +311,7 @@ namespace AnotherStarTrekGame
 				}
 				while (num2 < 10 && (pos.X < 0 || pos.X > 9 || pos.Y < 0 || pos.Y > 9 || PositionOccupied(pos)));
 				// After 10 failed tries the klingon stays where it is.
-				if (num2 < 10)
+				if (pos.X >= 0 && pos.X <= 9 && pos.Y >= 0 && pos.Y <= 9 && !PositionOccupied(pos))
 				{
 					klingonsInCurrentSector[num - 1].pos = pos;
 				}
@@ -715,7 +715,7 @@ namespace AnotherStarTrekGame
 		}
 
 		/// <summary>
-		/// level scales everything. At level 1: 1200 time units, 35 klingons, 2 starbases,
+		/// level scales everything. At level 1: 1200 time units, 35 klingons, 3 starbases,
 		/// obstacles 0..6 per sector.
 		/// </summary>
 		internal void InitializeNewGame(int level)
@@ -1413,6 +1413,7 @@ namespace AnotherStarTrekGame
 			}
 			catch (Exception ex2)
 			{
+				streamReader.Close();
 				messageLine1 = messageLine1 + "Error reading \"" + fileName + "\":\n" + ex2.Message + "\n";
 				return false;
 			}

@@ -20,6 +20,7 @@ namespace AnotherStarTrekGame
             if (d.exit)
             {
                 this.Close();
+                return;
             }
             this.mainUserControl1.Start();
         }

@@ -22,8 +22,8 @@ namespace AnotherStarTrekGame
 
         public int Setting
         {
-            // Text that does not parse as an int reads as 0, so an empty or non-numeric box passes
-            // both range checks in the OK handler.
+            // Text that does not parse as an int reads as 0; the OK handler refuses such text
+            // before it reads this.
             get 
             {
                 int result = 0;
@@ -41,8 +41,14 @@ namespace AnotherStarTrekGame
 
         private void buttonOK_Click(object sender, RoutedEventArgs e)
         {
-            // The dialog stays open after either message, so the user can correct the value before
+            // The dialog stays open after each message, so the user can correct the value before
             // closing.
+            int result;
+            if (!int.TryParse(this.textBoxValue.Text, out result))
+            {
+                MessageBox.Show(this, "Please enter a whole number.");
+                return;
+            }
             if (this.Setting < 0)
             {
                 MessageBox.Show(this, "You can't set it to a negative number.");
